@@ -23,7 +23,7 @@ namespace Inventory_Tracker
 		private string[] ignoreHideoutAreas = { "" };
 		private bool showAll = true;
 
-		private JObject questJSData;
+		private dynamic questJSData;
 		private JObject profileJSData;
 		private JArray hideoutJSData;
 
