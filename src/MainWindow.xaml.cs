@@ -108,10 +108,11 @@ namespace Inventory_Tracker
 
 			if(!File.Exists(gamedir + "EscapeFromTarkov.exe")) {
 				MessageBox.Show("Game files not found.\n\nThe user profile should reside in [gamedir]\\user\\profiles\\\n[gamedir] is the directory that contains 'EscapeFromTarkov.exe'.", "Inventory Tracker");
-				// Starts a new instance and shuts this one down; execution still continues past
-				// this block until the shutdown takes effect.
-				Process.Start(Application.ResourceAssembly.Location);
+				// Forgets the profile, starts a new instance that asks for one, and shuts this one down.
+				File.Delete("InventoryTracker.ini");
+				Process.Start(Environment.ProcessPath);
 				Application.Current.Shutdown();
+				return;
 			}
 
 			// *** Create Translation table ("productionTime":"Craft Time")

@@ -322,8 +322,8 @@ namespace Inventory_Tracker
             string stxt = lst.SelectedItem.ToString();
             foreach (NeededItem item in slist)
             {
-                // The first item whose short name occurs in the selected line is shown.
-                if (stxt.Contains(item.shortname))
+                // The item whose short name is the whole text before the first ':' is shown.
+                if (stxt.Split(':')[0] == item.shortname)
                 {
                     string questtxt = item.quest;
                     Trace.WriteLine(questtxt);
