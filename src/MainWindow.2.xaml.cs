@@ -25,6 +25,7 @@ namespace Inventory_Tracker
 
 			needed = new List<NeededItem>();
 			needed.Clear();
+			completedTasks.Clear();
 			List<InventoryItem> inventory = new List<InventoryItem>();
 			inventory.Clear();
 
@@ -115,9 +116,8 @@ namespace Inventory_Tracker
 			dynamic inventoryJSData = profileJSData["characters"]["pmc"]["Inventory"]["items"];
 			foreach (dynamic item in inventoryJSData)
 			{
-				// An item counts as raided when its serialized JSON contains SpawnedInSession
-				// anywhere, not only when that flag is set to true.
-				bool spawnedInSession = item.ToString().Contains("SpawnedInSession");
+				// An item counts as raided only when its upd.SpawnedInSession flag is true.
+				bool spawnedInSession = (bool?)((JToken)item).SelectToken("upd.SpawnedInSession") == true;
 				InventoryItem inventoryItem = new InventoryItem()
 				{
 					id = item._id,

@@ -64,9 +64,9 @@ namespace Inventory_Tracker
 					// "c:\vm\profiles\xxx.json :\nignore: LL2,LL3"
 					ProfilePath = txt.Substring(0, xi - 1);
 					// Skips the newline and the 7-character "ignore:" prefix, leaving " LL2,LL3";
-					// entries keep any spaces around them.
+					// spaces and line ends around the entries are trimmed.
 					string s = txt.Substring(xi + 8);
-					ignoreHideoutAreas = s.Split(",");
+					ignoreHideoutAreas = s.Split(",", StringSplitOptions.TrimEntries);
 				}
 				// "DEBUG" plus one separator is 6 characters; the text up to the first "|" becomes
 				// the debug filter and the rest the profile path.
@@ -81,6 +81,7 @@ namespace Inventory_Tracker
 					ProfilePath = "";
 					File.Delete("InventoryTracker.ini");
 					Close();
+					return;
 				}
 			}
 

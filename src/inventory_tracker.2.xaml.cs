@@ -43,9 +43,9 @@ namespace Inventory_Tracker
                 int prevCount = n.needed;
                 n.needed += count;
                 DebugView(String.Format("{0}, update entry for {1}, from {2} to {3}", qname, targetName, prevCount, n.needed), flag);
-                // The quest list grows as a comma-separated string, and a name already present is
-                // not appended again.
-                if (n.quest.IndexOf(qname) == -1)
+                // The quest list grows as a comma-separated string, and a name already present as
+                // a whole entry is not appended again.
+                if ((", " + n.quest + ", ").IndexOf(", " + qname + ", ") == -1)
                     n.quest += ", " + qname;
             }
            
@@ -387,8 +387,12 @@ namespace Inventory_Tracker
                     int eidx = inifileSetting.IndexOf("]", sidx);
                     inifileString = inifileSetting.Substring(0, sidx + 1) + jstr + inifileSetting.Substring(eidx);
                     File.WriteAllText(inifile, inifileString);
+                    MessageBox.Show("trainer.ini has been updated.\nChanges will be effective on the next raid.", "Inventory Tracker");
                 }
-                MessageBox.Show("trainer.ini has been updated.\nChanges will be effective on the next raid.", "Inventory Tracker");
+                else
+                {
+                    MessageBox.Show("WishlistAuto not found in trainer.ini.", "Inventory Tracker");
+                }
             }
             else
             {
