@@ -21,7 +21,7 @@ namespace Inventory_Tracker
         {
             // A quest name containing "H:" marks a hideout upgrade; it only picks the debug
             // category.
-            string flag = (qname.Contains("H:")) ? "HIDEOUT" : "QUESTS";
+            string category = (qname.Contains("H:")) ? "HIDEOUT" : "QUESTS";
             names.TryGetValue(target, out targetName);
             // Entries are keyed by id plus raided, so a found-in-raid need and a plain need for
             // the same item stay separate.
@@ -29,7 +29,7 @@ namespace Inventory_Tracker
                 delegate (NeededItem q) { return q.id == target && q.raided == raided; });
             if (n == null)
             {
-                DebugView(String.Format("{0}, new entry for {1} {2} needed", qname, count, targetName), flag);
+                DebugView(String.Format("{0}, new entry for {1} {2} needed", qname, count, targetName), category);
                 NeededItem newentry = new NeededItem();
                 newentry.id = target;
                 newentry.shortname = targetName;
@@ -42,7 +42,7 @@ namespace Inventory_Tracker
             {
                 int prevCount = n.needed;
                 n.needed += count;
-                DebugView(String.Format("{0}, update entry for {1}, from {2} to {3}", qname, targetName, prevCount, n.needed), flag);
+                DebugView(String.Format("{0}, update entry for {1}, from {2} to {3}", qname, targetName, prevCount, n.needed), category);
                 // The quest list grows as a comma-separated string, and a name already present as
                 // a whole entry is not appended again.
                 if ((", " + n.quest + ", ").IndexOf(", " + qname + ", ") == -1)
@@ -58,15 +58,15 @@ namespace Inventory_Tracker
             {
                 string completeId = cond.ToString();
                 DebugView("    " + completeId + " in completion list", "QUESTS");
-                QuestTask newentry = questTasks.Find(
+                QuestTask task = questTasks.Find(
                     delegate (QuestTask q) { return q.taskid == completeId; });
-                if (newentry != null)
+                if (task != null)
                 {
-                    names.TryGetValue(newentry.target, out targetName);
+                    names.TryGetValue(task.target, out targetName);
                     NeededItem n = needed.Find(
-                        delegate (NeededItem q) { return q.id == newentry.target && q.raided == newentry.raided; });
+                        delegate (NeededItem q) { return q.id == task.target && q.raided == task.raided; });
                     int prevCount = n.needed;
-                    n.needed -= newentry.count;
+                    n.needed -= task.count;
                     DebugView(String.Format("      task {0} in quest list. Reduce {1} from {2} to {3}", completeId, targetName, prevCount, n.needed), "QUESTS");
                     // Recording the task id makes the backend counter pass below skip it, so a
                     // finished task is not subtracted twice.
@@ -89,14 +89,14 @@ namespace Inventory_Tracker
                 }
                 else
                 {
-                    QuestTask newentry = questTasks.Find(q => q.taskid == b.id);
-                    if (newentry != null)
+                    QuestTask task = questTasks.Find(q => q.taskid == b.id);
+                    if (task != null)
                     {
-                        names.TryGetValue(newentry.target, out targetName);
+                        names.TryGetValue(task.target, out targetName);
                         NeededItem n = needed.Find(
-                            delegate (NeededItem q) { return q.id == newentry.target && q.raided == newentry.raided; });
+                            delegate (NeededItem q) { return q.id == task.target && q.raided == task.raided; });
                         n.needed -= b.count;
-                        DebugView(String.Format("      reduce {0} by {1}, new count: {2} ({3})", targetName, b.count, n.needed, newentry.taskid), "QUESTS");
+                        DebugView(String.Format("      reduce {0} by {1}, new count: {2} ({3})", targetName, b.count, n.needed, task.taskid), "QUESTS");
                     }
                 }
             }
@@ -114,13 +114,13 @@ namespace Inventory_Tracker
                 }
                 else
                 {
-                    QuestTask newentry = questTasks.Find(q => q.taskid == b.id);
-                    if (newentry != null)
+                    QuestTask task = questTasks.Find(q => q.taskid == b.id);
+                    if (task != null)
                     {
-                        names.TryGetValue(newentry.target, out targetName);
-                        DebugView(String.Format("      reduce {0} by {1} ({2})", targetName, b.count, newentry.taskid), "QUESTS");
+                        names.TryGetValue(task.target, out targetName);
+                        DebugView(String.Format("      reduce {0} by {1} ({2})", targetName, b.count, task.taskid), "QUESTS");
                         NeededItem n = needed.Find(
-                           delegate (NeededItem q) { return q.id == newentry.target && q.raided == newentry.raided; });
+                           delegate (NeededItem q) { return q.id == task.target && q.raided == task.raided; });
                         n.needed -= b.count;
                     }
                 }
@@ -159,8 +159,8 @@ namespace Inventory_Tracker
         private void ShowNeeded()
         {
             List<NeededItem> slist = FilterNeeded(showAll);
-            int maxentries = 5;
-            int maxperlist = Math.Min((int)Math.Ceiling((this.Width-30) / 160), maxentries);
+            int maxlists = 5;
+            int numlists = Math.Min((int)Math.Ceiling((this.Width-30) / 160), maxlists);
             int llen = 0;                       // entries in current list
             int listcnt = 0;                    // current list number (column)
             int t = 0;
@@ -173,7 +173,7 @@ namespace Inventory_Tracker
             // Columns roll over only once llen exceeds perlist, so each takes perlist + 1 entries.
             // A width of 670 gives Ceiling(640 / 160) = 4 columns; 10 items give perlist 2 and
             // columns of 3.
-            int perlist = (int)((slist.Count / maxperlist) + 0.5);
+            int perlist = (int)((slist.Count / numlists) + 0.5);
 
             foreach (NeededItem n in slist)
             {
@@ -245,16 +245,16 @@ namespace Inventory_Tracker
         }
         private string GetUsername(string data)
         {
-            string aid = "";
-            int ulen = data.IndexOf("username");
-            if (ulen != -1)
+            string username = "";
+            int uidx = data.IndexOf("username");
+            if (uidx != -1)
             {
                 // Skips the 8 letters of username plus the 4 characters of `": "`, and the -1
                 // drops the closing quote, so `"username": "abc",` gives abc.
-                aid = data.Substring(ulen + 12);
-                aid = aid.Substring(0, aid.IndexOf(",") - 1);
+                username = data.Substring(uidx + 12);
+                username = username.Substring(0, username.IndexOf(",") - 1);
             }
-            return aid;
+            return username;
         }
         private void ChangeFontSize(object sender, System.Windows.Input.MouseWheelEventArgs e)
         {
@@ -328,12 +328,11 @@ namespace Inventory_Tracker
                     string questtxt = item.quest;
                     Trace.WriteLine(questtxt);
                     questtxt = questtxt.Replace("H:", "Hideout: ");
-                    string intxt = "";
 
                     // Keeps the dialog above other windows.
                     this.Topmost = true;
-                    if (MessageBox.Show(String.Format("{0} ({1})\nAvailable: {2}\nNeeded: {3}\nFound in Raid? {4}\n{5}{6}\n\nOpen Wiki page?",
-                        item.longname, item.id, item.owning, item.needed, item.raided ? "Yes" : "No", questtxt, intxt),
+                    if (MessageBox.Show(String.Format("{0} ({1})\nAvailable: {2}\nNeeded: {3}\nFound in Raid? {4}\n{5}\n\nOpen Wiki page?",
+                        item.longname, item.id, item.owning, item.needed, item.raided ? "Yes" : "No", questtxt),
                           "Item info", MessageBoxButton.YesNoCancel, MessageBoxImage.Information, MessageBoxResult.OK) == MessageBoxResult.Yes)
                     {
                         if (item.longname != null)
@@ -363,7 +362,7 @@ namespace Inventory_Tracker
             {
                 string[] lines = File.ReadAllLines(inifile);
                 string key = "EFT.Trainer.Features.LootContainers.Wishlist=";
-                JArray wl = (JArray)JsonConvert.DeserializeObject(
+                JArray wishlist = (JArray)JsonConvert.DeserializeObject(
                     Array.Find(lines, l => l.StartsWith(key)).Substring(key.Length));
 
                 List<NeededItem> slist = FilterNeeded(false);
@@ -371,7 +370,7 @@ namespace Inventory_Tracker
                 foreach (NeededItem item in slist)
                 {
                     // Ids already in the manual Wishlist entry are not repeated in the auto list.
-                    if (!wl.Any(t => t.Value<string>() == item.id))
+                    if (!wishlist.Any(t => t.Value<string>() == item.id))
                         jstr += "\"" + item.id + "\",";
                 }
                 if (jstr.Length > 0)
@@ -462,16 +461,16 @@ namespace Inventory_Tracker
                 {
                     foreach (string item in newList)     
                     {
-                        bool found = true;
-                        foreach (NeededItem i2 in oldList)
+                        bool isNew = true;
+                        foreach (NeededItem olditem in oldList)
                         {
-                            if (i2.shortname == item)
+                            if (olditem.shortname == item)
                             {
-                                found = false;
+                                isNew = false;
                                 break;
                             }
                         }
-                        if (found)
+                        if (isNew)
                         {
                             NeededItem newitem = new NeededItem();
                             newitem.longname = item;
