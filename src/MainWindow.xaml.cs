@@ -57,15 +57,15 @@ namespace Inventory_Tracker
 			// Load settings
 			if(File.Exists("InventoryTracker.ini")) {
 				string txt = File.ReadAllText("InventoryTracker.ini");
-				int xi = txt.IndexOf("\n");
+				int eol = txt.IndexOf("\n");
 				if(txt.IndexOf("ignore:") == -1) {
 					ProfilePath = txt.Trim();
 				} else {
 					// "c:\vm\profiles\xxx.json :\nignore: LL2,LL3"
-					ProfilePath = txt.Substring(0, xi - 1);
+					ProfilePath = txt.Substring(0, eol - 1);
 					// Skips the newline and the 7-character "ignore:" prefix, leaving " LL2,LL3";
 					// spaces and line ends around the entries are trimmed.
-					string s = txt.Substring(xi + 8);
+					string s = txt.Substring(eol + 8);
 					ignoreHideoutAreas = s.Split(",", StringSplitOptions.TrimEntries);
 				}
 				// "DEBUG" plus one separator is 6 characters; the text up to the first "|" becomes
@@ -118,9 +118,8 @@ namespace Inventory_Tracker
 
 			// *** Create Translation table ("productionTime":"Craft Time")
 			var rawdata = (JObject)JsonConvert.DeserializeObject(File.ReadAllText(gamedir + "Aki_Data\\Server\\database\\locales\\global\\en.json"));
-			foreach(var item in (IEnumerable) rawdata) {
-				var pair = (JProperty) item;
-				string s = pair.Name.ToString();
+			foreach(JProperty pair in (IEnumerable) rawdata) {
+				string s = pair.Name;
 				// Some locale keys carry a leading "+", which is stripped so they match the plain
 				// item ids.
 				if(s.StartsWith("+")) s = s.Substring(1); // "+55d7217a4bdc2d86028b456d"
@@ -133,25 +132,21 @@ namespace Inventory_Tracker
 			// An item is collected only once even if listed again, and only when its QuestItem
 			// flag exists and is true.
 			rawdata = (JObject) JsonConvert.DeserializeObject(File.ReadAllText(gamedir + "Aki_Data\\Server\\database\\templates\\items.json"));
-			dynamic dynlookup = rawdata;
-			foreach(var item in dynlookup) {
-				JProperty vk = (JProperty) item;
-				dynamic ik = rawdata[vk.Name];
-				if(ik._props.QuestItem != null) {
-					if((bool) ik._props.QuestItem && !specialQuestItem.Contains(vk.Name)) {
-						specialQuestItem.Add(vk.Name);
-						names.TryGetValue(vk.Name, out targetName);
+			foreach(JProperty itemProp in (IEnumerable) rawdata) {
+				dynamic itemData = rawdata[itemProp.Name];
+				if(itemData._props.QuestItem != null) {
+					if((bool) itemData._props.QuestItem && !specialQuestItem.Contains(itemProp.Name)) {
+						specialQuestItem.Add(itemProp.Name);
+						names.TryGetValue(itemProp.Name, out targetName);
 					}
 				}
 			}
 
 			// Quests
-			var txt3 = File.ReadAllText(gamedir + "Aki_Data\\Server\\database\\templates\\quests.json");
-			questJSData = (JObject) JsonConvert.DeserializeObject(txt3);
+			questJSData = (JObject) JsonConvert.DeserializeObject(File.ReadAllText(gamedir + "Aki_Data\\Server\\database\\templates\\quests.json"));
 
 			// Hideout
-			var txt4 = File.ReadAllText(gamedir + "Aki_Data\\Server\\database\\hideout\\areas.json");
-			hideoutJSData = JArray.Parse(txt4);
+			hideoutJSData = JArray.Parse(File.ReadAllText(gamedir + "Aki_Data\\Server\\database\\hideout\\areas.json"));
 
 			// Runs only after the names, quest items, quests and hideout data above are loaded.
 			GetItems(true);
