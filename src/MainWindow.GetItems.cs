@@ -24,14 +24,8 @@ namespace Inventory_Tracker
 			Title = $"Inventory Tracker ({GetUsername(ProfileText)})";
 
 			needed = new List<NeededItem>();
-			needed.Clear();
 			completedTasks.Clear();
 			List<InventoryItem> inventory = new List<InventoryItem>();
-			inventory.Clear();
-
-
-			List<string> types = new List<string>();
-			types.Clear();
 
 			bool quests_for_collector = optQuestsCurr.IsChecked == true && chkCollector.IsChecked == true;
 			questTasks = new List<QuestTask>();
@@ -61,9 +55,7 @@ namespace Inventory_Tracker
 					task.taskid = condition._props.id;
 					task.name = traderName + ": " + questName;
 					task.target = target;
-					// The value is unboxed as long first because a direct cast to int from a boxed
-					// long would throw.
-					task.count = (int)(long)condition._props.value;
+					task.count = (int)condition._props.value;
 					// A missing onlyFoundInRaid counts as false, so the task accepts any copy of
 					// the item.
 					task.raided = condition._props.onlyFoundInRaid != null
@@ -259,7 +251,7 @@ namespace Inventory_Tracker
 						// Normally only the next stage is shown. With the all-upgrades option,
 						// every stage above the current one is shown, and prerequisites are not
 						// checked.
-						if (level == currentLevel + 1 || level == currentLevel + 1 || (level > currentLevel && hideoutAll))
+						if (level == currentLevel + 1 || (level > currentLevel && hideoutAll))
 						{
 							dynamic requirements = item["stages"][stage.Name]["requirements"];
 							bool canBuild = true;
@@ -275,13 +267,13 @@ namespace Inventory_Tracker
 									string traitText = requirement.ToString();
 									if (traitText.IndexOf("requiredLevel") != -1)
 									{
-										int level1 = requirement.requiredLevel;
-										int level2 = requirement.areaType;
-										DebugView($"  needs {hideoutZones[level2].Substring(2)} @ {level1}, is {hideoutLevels[level2]}", "HIDEOUT");
+										int requiredLevel = requirement.requiredLevel;
+										int requiredArea = requirement.areaType;
+										DebugView($"  needs {hideoutZones[requiredArea].Substring(2)} @ {requiredLevel}, is {hideoutLevels[requiredArea]}", "HIDEOUT");
 										// A prerequisite on an ignored area never blocks the
 										// upgrade.
-										if (hideoutLevels[level2] < level1 - preLevel
-											&& Array.IndexOf(ignoreHideoutAreas, level2.ToString()) == -1)
+										if (hideoutLevels[requiredArea] < requiredLevel - preLevel
+											&& Array.IndexOf(ignoreHideoutAreas, requiredArea.ToString()) == -1)
 										{
 											canBuild = false;
 											break;
